@@ -11,7 +11,7 @@ internal static class SctGui
     public static bool Themed { get; set; } = true;
 
     // Hauteur d'une ligne (bouton, case, champ, ligne de texte).
-    public const float Row = 22f;
+    public const float Row = 18f;
 
     public static GUIStyle Label => Make(ref _label, null, TextAnchor.MiddleLeft, new RectOffset(2, 2, 0, 0));
     public static GUIStyle RichBox => Make(ref _richBox, PanelColor, TextAnchor.UpperLeft, new RectOffset(8, 8, 6, 6), wrap: true);

@@ -36,12 +36,12 @@ public class BlockManager : MonoBehaviour
     public Dictionary<Vector3Int, TileData> TileDatas = new();
     internal readonly List<Vector3Int> dug = new();   // broken since the map was made (game file)
 
-    // Ores by depth: (resource, first depth, chance per cell in %). Deeper ores are rarer.
+    // Ores by depth: (resource, first depth, chance per cell in %). Deeper ores are rarer; Tin,
+    // Platinum and Emerald are not placed in this plain map.
     private static readonly (ResourceType type, int depth, double chance)[] Ores =
     {
-        (ResourceType.Coal, 1, 6), (ResourceType.Copper, 5, 4), (ResourceType.Tin, 10, 3),
-        (ResourceType.Iron, 20, 3), (ResourceType.Silver, 30, 2), (ResourceType.Gold, 40, 1.5),
-        (ResourceType.Platinum, 50, 1.2), (ResourceType.Emerald, 60, 1), (ResourceType.Amethyst, 65, 0.8),
+        (ResourceType.Coal, 1, 6), (ResourceType.Copper, 5, 5), (ResourceType.Iron, 20, 3.5),
+        (ResourceType.Silver, 30, 2.5), (ResourceType.Gold, 40, 1.8), (ResourceType.Amethyst, 60, 1),
         (ResourceType.Diamond, 70, 0.7), (ResourceType.Ruby, 80, 0.5), (ResourceType.Pink_Diamond, 88, 0.3),
     };
 
