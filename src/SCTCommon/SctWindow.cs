@@ -3,34 +3,32 @@ using UnityEngine;
 
 namespace SCTCommon;
 
-// Une fenêtre SCT : fond, barre de titre (déplaçable, bouton ×), puis le
-// contenu écrit par `draw` dans un SctLayout. Le contenu est en coordonnées
-// de la fenêtre (0,0 = son coin), comme GUI.Window.
+// Une fenêtre SCT : fond, barre de titre (déplaçable), puis le contenu écrit
+// par `draw` dans un SctLayout. Le contenu est en coordonnées de la fenêtre
+// (0,0 = son coin), comme GUI.Window.
 internal class SctWindow
 {
     public Rect Rect { get; set; }
     public bool Draggable { get; set; }
 
+    // The owner opens and closes the window (its Close button, Escape, its key): `closable` only
+    // says whether the player can close it at all, which the owner's own controls already show.
     public SctWindow(int id, Rect rect, Func<string> title, Action<SctLayout> draw, bool closable = true)
     {
         _id = id;
         Rect = rect;
         _title = title;
         _draw = draw;
-        _closable = closable;
     }
 
-    // Faux l'image où le × est cliqué : l'appelant ferme alors la fenêtre.
-    public bool OnGUI()
+    public void OnGUI()
     {
         Event e = Event.current;
-        float closeSize = _closable ? TitleHeight - 8f : 0f;
         // Dragging is handled in screen coordinates, before the group: the pointer may leave the
         // window while it follows.
-        if (Draggable && e != null) Drag(e, new Rect(Rect.x, Rect.y, Rect.width - closeSize - 8f, TitleHeight));
+        if (Draggable && e != null) Drag(e, new Rect(Rect.x, Rect.y, Rect.width, TitleHeight));
 
         Rect r = Rect;
-        bool open = true;
         GUI.BeginGroup(r);
         try
         {
@@ -38,19 +36,7 @@ internal class SctWindow
             var bar = new Rect(0f, 0f, r.width, TitleHeight);
             GUI.Box(local, "", SctGui.RichBox);
             SctGui.DrawSection(bar);
-            GUI.Label(new Rect(Margin, 0f, r.width - Margin * 2f - closeSize, TitleHeight), "<b>" + _title() + "</b>", SctGui.Label);
-
-            if (_closable)
-            {
-                var close = new Rect(r.width - closeSize - 4f, 4f, closeSize, closeSize);
-                if (e != null && e.type == EventType.MouseDown && SctGui.Contains(close, e.mousePosition))
-                {
-                    SctGui.NoteClick(_id, e.mousePosition);
-                    SctGui.Use(e);
-                    open = false;
-                }
-                SctGui.DrawButton(close, "×", false);
-            }
+            GUI.Label(new Rect(Margin, 0f, r.width - Margin * 2f, TitleHeight), "<b>" + _title() + "</b>", SctGui.Label);
 
             _layout.Begin(new Rect(Margin, TitleHeight + 6f, r.width - Margin * 2f, r.height - TitleHeight - 6f - Margin), _id);
             _draw(_layout);
@@ -69,7 +55,6 @@ internal class SctWindow
             // A failing draw must not leave the group open, which would offset every later GUI call.
             GUI.EndGroup();
         }
-        return open;
     }
 
     private void Drag(Event e, Rect bar)
@@ -100,7 +85,6 @@ internal class SctWindow
     private readonly int _id;
     private readonly Func<string> _title;
     private readonly Action<SctLayout> _draw;
-    private readonly bool _closable;
     // One layout per window keeps its widget keys (focus, scroll) stable across frames.
     private readonly SctLayout _layout = new SctLayout();
     private bool _dragging;

@@ -243,7 +243,7 @@ public static class Program
         Console.WriteLine($"chrono de run {game._runTimer:0.0} s{(game._runEnded ? " (run terminée)" : "")}, niveau {RunXPManager.Instance?._level}");
         Console.WriteLine($"inventaire : {(p.inventory.Count == 0 ? "vide" : string.Join(", ", p.inventory.Select(kv => $"{kv.Key} x{kv.Value}")))}"
             + $" ; bâtiments : {(p.builds.Count == 0 ? "aucun" : string.Join(", ", p.builds))}");
-        Console.WriteLine($"joueur en {p.transform.position.x:0},{p.transform.position.y:0} ; graine de carte {BlockManager.Instance?._seed}");
+        Console.WriteLine($"joueur en {p.transform.position.x:0},{p.transform.position.y:0}, lumière {p.gameObject.GetComponent<LightEmitter>()?.radius:0.0}, vitesse {UpgradeManager.Instance.GetValue(UpgradeType.Speed):0.0}, inventaire max {UpgradeManager.Instance.GetValue(UpgradeType.Inventory):0} ; graine de carte {BlockManager.Instance?._seed}");
     }
 
     private static readonly Dictionary<ResourceType, char> OreLetters = new()
