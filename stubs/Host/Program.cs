@@ -81,9 +81,14 @@ public static class Program
     {
         for (int i = 0; i < count; i++)
         {
+            string scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
             var input = new List<UnityEngine.Event>(Pending);
             Pending.Clear();
             Engine.Frame(FrameTime, input);
+            // A scene loaded during the frame starts in the next one: run it, so the command that
+            // loaded it leaves the scene started, as a player sees it after the load.
+            if (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != scene || (Game.Instance != null && !Game.Instance.started))
+                Engine.Frame(FrameTime, new List<UnityEngine.Event>());
         }
     }
 
