@@ -1,6 +1,6 @@
 // Stand-in for BepInEx's configuration (ConfigFile, ConfigEntry<T>, ConfigDefinition): a working
-// .cfg store. Bind reads the file's value, Save writes every entry, Reload reads the file again and
-// reports what changed. Values are written in the invariant culture, enums by name.
+// .cfg store. Bind reads the file's value, Save writes every entry, Reload reads the file again
+// and says so once (ConfigReloaded), without a SettingChanged per entry. Values are written in the invariant culture, enums by name.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -36,6 +36,7 @@ namespace BepInEx.Configuration
         public abstract Type SettingType { get; }
         public abstract object BoxedValue { get; set; }
         internal abstract object DefaultValue { get; }
+        internal abstract void Load(string text);
 
         protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, string description)
         {
@@ -102,8 +103,8 @@ namespace BepInEx.Configuration
         public override object BoxedValue { get => _value; set => Value = (T)value; }
         internal override object DefaultValue => _default;
 
-        // Bind takes the file's value silently: nothing has changed yet.
-        internal void Load(string text)
+        // Bind and Reload take the file's value silently: SettingChanged is for values set in play.
+        internal override void Load(string text)
         {
             try { _value = (T)Parse(typeof(T), text); }
             catch (Exception e) when (e is FormatException or ArgumentException or OverflowException or InvalidCastException)
@@ -120,7 +121,6 @@ namespace BepInEx.Configuration
         // The file's values as last read, kept even for keys nobody binds so Save does not lose them.
         private Dictionary<ConfigDefinition, string> _fileValues = new Dictionary<ConfigDefinition, string>();
         private readonly List<ConfigDefinition> _fileOrder = new List<ConfigDefinition>();
-        private bool _reloading;
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
@@ -153,20 +153,14 @@ namespace BepInEx.Configuration
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
             SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-            if (SaveOnConfigSet && !_reloading) Save();
+            if (SaveOnConfigSet) Save();
         }
 
         public void Reload()
         {
             Read();
-            _reloading = true;
-            try
-            {
-                // Setting the value raises SettingChanged only for entries whose value differs.
-                foreach (var entry in _entries.ToArray())
-                    if (_fileValues.TryGetValue(entry.Definition, out string text)) entry.SetSerializedValue(text);
-            }
-            finally { _reloading = false; }
+            foreach (var entry in _entries)
+                if (_fileValues.TryGetValue(entry.Definition, out string text)) entry.Load(text);
             ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
