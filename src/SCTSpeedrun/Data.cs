@@ -21,11 +21,9 @@ internal static class Json
     };
 }
 
-/// <summary>The attempt history and the state of the current game (historique.json).</summary>
-internal sealed class SpeedrunSave : IJsonOnDeserialized
+/// <summary>The small per-slot state (sct_speedrun.json beside the slot's save).</summary>
+internal class SaveState
 {
-    public List<Attempt> attempts = new();
-    public List<Route> routes = new();
     public string activeAttemptId;
     public string saveMode = "Normal";
     public List<string> saveMutators = new();
@@ -34,6 +32,13 @@ internal sealed class SpeedrunSave : IJsonOnDeserialized
     public int pendingLevelBonus;
     public float reverseGained;
     public int reverseRunIndex;
+}
+
+/// <summary>The attempt history, with the state of the current game (historique.json).</summary>
+internal sealed class SpeedrunSave : SaveState, IJsonOnDeserialized
+{
+    public List<Attempt> attempts = new();
+    public List<Route> routes = new();
     public string comparisonAttemptId;
     /// <summary>Version of the one-shot history repair already applied.</summary>
     public int repairs;
@@ -45,19 +50,6 @@ internal sealed class SpeedrunSave : IJsonOnDeserialized
         routes = routes?.Where(r => r != null).ToList() ?? new();
         saveMutators ??= new();
     }
-}
-
-/// <summary>The small per-slot state (sct_speedrun.json beside the slot's save).</summary>
-internal sealed class SaveState
-{
-    public string activeAttemptId;
-    public string saveMode = "Normal";
-    public List<string> saveMutators = new();
-    public bool saveVanilla;
-    public int oneTripSeed;
-    public int pendingLevelBonus;
-    public float reverseGained;
-    public int reverseRunIndex;
 }
 
 internal sealed class Attempt : IJsonOnDeserialized
