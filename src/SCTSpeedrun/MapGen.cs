@@ -42,22 +42,19 @@ internal static class MapGen
 
     public static string StatusText { get; private set; } = "";
 
-    /// <summary>Seed Generate wants drawn by its InitGame; null outside Generate.</summary>
+    /// <summary>Seed Generate wants drawn by its InitGame; null outside Generate (not previewing).</summary>
     internal static int? ForcedSeed;
-
-    private static bool _previewing;
 
     public static void OnNewMap(BlockManager manager)
     {
         // A preview's map is not the run's: snapshotting it would record a wrong map on the run.
-        if (_previewing || manager == null) return;
+        if (ForcedSeed != null || manager == null) return;
         LastSnapshot = Codes(manager);
     }
 
     public static byte[] Generate(int seed)
     {
         GameObject go = null;
-        _previewing = true;
         ForcedSeed = seed;
         try
         {
@@ -87,7 +84,6 @@ internal static class MapGen
         finally
         {
             ForcedSeed = null;
-            _previewing = false;
             if (go != null) UnityEngine.Object.Destroy(go);
         }
     }
