@@ -56,7 +56,7 @@ public class ModeTests
     }
 
     [Fact]
-    public void ReverseClockGivesTimeBackAndNoBuildRefusesBuilds()
+    public void ReverseClockGivesTimeBackAndNoBuildKeepsOnlyTheFurnace()
     {
         World.Fresh();
         Launch(Normal, "Chrono inversé", "Pas de construction");
@@ -66,7 +66,11 @@ public class ModeTests
         Assert.Equal(0.2f, Tracker.Data.reverseGained, 3);
         Assert.Equal(timer + 0.2f - 0.1f, Game.Instance._runTimer, 2);
         Assert.Contains("Temps gagnable : encore 120 s", World.Screen());
-        Assert.Contains("Furnace : refusé", World.Run("craft Furnace"));
+        Assert.Contains("Furnace fabriqué", World.Run("craft Furnace"));
+        World.PlayRichRun();
+        World.Run("buy Light");
+        Assert.DoesNotContain("fabriqué", World.Run("craft Lamp"));
+        Assert.Equal(new[] { BuildType.Furnace }, Player.Instance.builds);
     }
 
     [Fact]

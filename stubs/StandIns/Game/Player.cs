@@ -134,8 +134,8 @@ public class Player : MonoBehaviour
     {
         if (UpgradeManager.Instance == null || !UpgradeManager.Instance.IsBuildAvailable(buildType))
             return $"{buildType} : pas disponible.";
-        int before = builds.Count;
-        GiveBuild(buildType);
-        return builds.Count > before ? $"{buildType} fabriqué." : $"{buildType} : refusé.";
+        // Crafting is its own path: GiveBuild is the give path (the assist mod's).
+        builds.Add(buildType);
+        return $"{buildType} fabriqué.";
     }
 }
