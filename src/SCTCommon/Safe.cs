@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using BepInEx.Logging;
 
 namespace SCTCommon;
@@ -9,8 +8,6 @@ namespace SCTCommon;
 internal static class Safe
 {
     private static ManualLogSource _log;
-    // Patches on per-frame methods would repeat the same failure every frame; each one is logged once.
-    private static readonly HashSet<string> Logged = new HashSet<string>();
 
     public static void Run(string what, Action action)
     {
@@ -28,7 +25,6 @@ internal static class Safe
 
     private static void Report(string what, Exception ex)
     {
-        if (!Logged.Add(what + "|" + ex.Message)) return;
         _log ??= Logger.CreateLogSource("SCTCommon");
         _log.LogError($"{what} : {ex}");
     }

@@ -11,13 +11,11 @@ namespace SCTSpeedrun;
 
 internal static class Json
 {
-    // Fields, not properties, carry the data; enums stay numbers. Named float literals are allowed
-    // so a stray NaN in a timer cannot make every later save throw.
+    // Fields, not properties, carry the data; enums stay numbers.
     public static readonly JsonSerializerOptions Options = new()
     {
         IncludeFields = true,
         WriteIndented = true,
-        NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals,
     };
 }
 
@@ -35,24 +33,16 @@ internal class SaveState
 }
 
 /// <summary>The attempt history, with the state of the current game (historique.json).</summary>
-internal sealed class SpeedrunSave : SaveState, IJsonOnDeserialized
+internal sealed class SpeedrunSave : SaveState
 {
     public List<Attempt> attempts = new();
     public List<Route> routes = new();
     public string comparisonAttemptId;
     /// <summary>Version of the one-shot history repair already applied.</summary>
     public int repairs;
-
-    // A file written by hand or by an older version may hold explicit nulls.
-    public void OnDeserialized()
-    {
-        attempts = attempts?.Where(a => a != null).ToList() ?? new();
-        routes = routes?.Where(r => r != null).ToList() ?? new();
-        saveMutators ??= new();
-    }
 }
 
-internal sealed class Attempt : IJsonOnDeserialized
+internal sealed class Attempt
 {
     public string id;
     public string startedAt;
@@ -147,22 +137,9 @@ internal sealed class Attempt : IJsonOnDeserialized
 
     [JsonIgnore]
     public int TotalScore => runs.Where(r => r.scored).Sum(r => r.score);
-
-    // Imported files come from other machines and versions: no list may stay null.
-    public void OnDeserialized()
-    {
-        mode ??= "Normal";
-        seedText ??= "";
-        mutators = mutators?.Where(m => m != null).ToList() ?? new();
-        mods ??= new();
-        modsAtStart = modsAtStart?.Where(m => m != null).ToList() ?? new();
-        modsCurrent = modsCurrent?.Where(m => m != null).ToList() ?? new();
-        configChanges = configChanges?.Where(c => c != null).ToList() ?? new();
-        runs = runs?.Where(r => r != null).ToList() ?? new();
-    }
 }
 
-internal sealed class RunRecord : IJsonOnDeserialized
+internal sealed class RunRecord
 {
     /// <summary>The game's RunCount for this run (1 = first run).</summary>
     public int index;
@@ -189,14 +166,6 @@ internal sealed class RunRecord : IJsonOnDeserialized
 
     [JsonIgnore]
     public int MinedTotal => mined.Sum(c => c.quantity);
-
-    public void OnDeserialized()
-    {
-        upgrades = upgrades?.Where(u => u != null).ToList() ?? new();
-        mined = mined?.Where(c => c != null).ToList() ?? new();
-        delivered = delivered?.Where(c => c != null).ToList() ?? new();
-        perks = perks?.Where(p => p != null).ToList() ?? new();
-    }
 }
 
 internal sealed class UpgradeLevel
@@ -218,14 +187,12 @@ internal sealed class ResourceCount
     public int quantity;
 }
 
-internal sealed class ModSnapshot : IJsonOnDeserialized
+internal sealed class ModSnapshot
 {
     public string guid;
     public string name;
     public string version;
     public List<ConfigValue> config = new();
-
-    public void OnDeserialized() => config = config?.Where(c => c != null).ToList() ?? new();
 }
 
 internal sealed class ConfigValue
@@ -247,21 +214,17 @@ internal sealed class ConfigChange
 }
 
 /// <summary>Waypoints drawn on a map, flat x, y pairs in cells.</summary>
-internal sealed class Route : IJsonOnDeserialized
+internal sealed class Route
 {
     public int seed;
     public List<int> points = new();
-
-    public void OnDeserialized() => points ??= new();
 }
 
-internal sealed class ExportFile : IJsonOnDeserialized
+internal sealed class ExportFile
 {
     public string modVersion;
     public string exportedAt;
     public string player;
     public string steamId;
     public List<Attempt> attempts = new();
-
-    public void OnDeserialized() => attempts = attempts?.Where(a => a != null).ToList() ?? new();
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 
 namespace SCTSpeedrun;
@@ -49,7 +48,6 @@ internal static class Practice
         PersistentSaveData save = SaveSystem.LoadProgress();
         save.RunCount = Math.Max(0, target.RunIndex - 1);
         save.Tier = Math.Max(1, target.Tier);
-        // A hand-typed map seed has no recorded quota: the game's own quota for the tier stays.
         if (target.QuotaTarget > 0)
         {
             save.CurrentQuotaTarget = target.QuotaTarget;
@@ -68,9 +66,6 @@ internal static class Practice
         save.UpgradeTiers = tiers;
         SaveSystem.SaveProgress(save);
 
-        // A mid-run game file left behind would make Start resume that run instead of this one.
-        string gameFile = Path.Combine(UnityEngine.Application.persistentDataPath, "game.json");
-        if (File.Exists(gameFile)) File.Delete(gameFile);
         if (SaveSystem.ExistGameFile())
             Plugin.Logger.LogWarning("Entraînement : une partie en cours reste enregistrée, elle sera reprise");
         Plugin.Logger.LogInfo($"Entraînement préparé : run {target.RunIndex}, palier {save.Tier}, carte {target.MapSeed}");

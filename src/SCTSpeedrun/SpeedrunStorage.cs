@@ -37,11 +37,7 @@ internal static class SpeedrunStorage
         try
         {
             Directory.CreateDirectory(Transfer.RootDir);
-            string path = FilePath;
-            // Written beside, then swapped in: a crash mid-write leaves the previous history whole.
-            string temp = path + ".tmp";
-            File.WriteAllText(temp, JsonSerializer.Serialize(data, Json.Options));
-            File.Move(temp, path, overwrite: true);
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(data, Json.Options));
         }
         catch (Exception ex)
         {

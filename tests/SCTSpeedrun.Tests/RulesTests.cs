@@ -63,8 +63,6 @@ public class RulesTests
         string path = Path.Combine(Transfer.RootDir, "f.json");
         File.WriteAllText(path, "{ not json");
         Assert.StartsWith("Fichier illisible", Transfer.Import(path));
-        File.WriteAllText(path, "{\"attempts\": [null]}");
-        Assert.Equal("Aucune tentative dans ce fichier.", Transfer.Import(path));
         Tracker.Data.attempts.Add(new Attempt { id = "known" });
         var file = new ExportFile { player = "Ann", attempts = { new Attempt(), new Attempt { id = "known" }, new Attempt { id = "x" }, new Attempt { id = "y", player = "Bob" } } };
         File.WriteAllText(path, JsonSerializer.Serialize(file, Json.Options));
