@@ -31,7 +31,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; set; }
         public object Instance { get; set; }
-        public string Location { get; set; }
     }
 
     public static class Paths
@@ -64,7 +63,6 @@ namespace BepInEx.Unity.IL2CPP
         }
 
         public abstract void Load();
-        public virtual bool Unload() => false;
 
         public T AddComponent<T>() where T : MonoBehaviour
         {
@@ -122,7 +120,7 @@ namespace BepInEx.Unity.IL2CPP
             }
             plugin.Log ??= new ManualLogSource(metadata.Name);
             plugin.Config ??= new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
-            var info = new PluginInfo { Metadata = metadata, Instance = plugin, Location = location };
+            var info = new PluginInfo { Metadata = metadata, Instance = plugin };
             Plugins[metadata.GUID] = info;
             Console.Out.WriteLine($"[Info   :BepInEx] Loading [{metadata.Name} {metadata.Version}]");
             try { plugin.Load(); }

@@ -206,7 +206,6 @@ public static class GameScenes
 
         // The base on the surface: the main container and its lamp, the player beside them.
         var container = Spawn<Build>("MainContainer", 50);
-        container.isMainContainer = true;
         Spawn<LightEmitter>("BaseLamp", 48).baseRadius = 8f;
         var player = Spawn<Player>("Player", 52);
         player.driller = player.gameObject.AddComponent<Driller>();

@@ -18,11 +18,7 @@ public class LightEmitter : MonoBehaviour
     public void FlickerLights() => radius = baseRadius;
 }
 
-public class Build : MonoBehaviour
-{
-    public BuildType buildType;
-    public bool isMainContainer;
-}
+public class Build : MonoBehaviour { }
 
 public static class BuildInteraction
 {

@@ -22,9 +22,8 @@ namespace Il2CppInterop.Runtime.Injection
 {
     public static class ClassInjector
     {
-        // Recorded only: managed types need no registration to run here.
-        public static readonly HashSet<Type> Registered = new HashSet<Type>();
-        public static void RegisterTypeInIl2Cpp<T>() where T : class => Registered.Add(typeof(T));
+        // Managed types need no registration to run here.
+        public static void RegisterTypeInIl2Cpp<T>() where T : class { }
     }
 }
 
@@ -66,7 +65,6 @@ namespace Il2CppSystem.Collections.Generic
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public void Add(T item) => _items.Add(item);
         public void Clear() => _items.Clear();
-        public void RemoveAt(int index) => _items.RemoveAt(index);
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using UnityEngine.InputSystem;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -85,20 +84,6 @@ namespace UnityEngine
                 if (!b.destroyed && b.gameObject is { destroyed: false }) Send(b, "OnApplicationQuit");
         }
 
-        public static void Reset()
-        {
-            foreach (var go in _objects.ToArray()) Object.Destroy(go);
-            _objects.Clear();
-            _behaviours.Clear();
-            _started.Clear();
-            _mouse = Vector2.zero;
-            Time.Reset();
-            SceneManager.Reset();
-            Keyboard.Clear();
-            GUI.Drawn.Clear();
-            Event.current = null;
-        }
-
         // A message is found on the type or a base, whatever its visibility; a throw is logged and
         // the loop goes on, as Unity does.
         private static void Send(MonoBehaviour b, string message)
@@ -128,21 +113,14 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         // Frame time, not the wall clock, so runs replay the same.
         public static float realtimeSinceStartup { get; private set; }
-        public static float timeScale { get; set; } = 1f;
 
         internal static void Advance(float dt)
         {
             unscaledDeltaTime = dt;
-            deltaTime = dt * timeScale;
+            deltaTime = dt;
             time += deltaTime;
             unscaledTime += dt;
             realtimeSinceStartup += dt;
-        }
-
-        internal static void Reset()
-        {
-            deltaTime = unscaledDeltaTime = time = unscaledTime = realtimeSinceStartup = 0f;
-            timeScale = 1f;
         }
     }
 

@@ -71,7 +71,6 @@ namespace UnityEngine
         // Each open group: its screen origin and its visible part (clipped by the enclosing groups).
         private static readonly Stack<(Vector2 Origin, Rect Clip)> _groups = new Stack<(Vector2, Rect)>();
 
-        public static void Label(Rect position, string text) => Record("label", position, text, false);
         public static void Label(Rect position, string text, GUIStyle style) => Record("label", position, text, false);
         public static void Box(Rect position, string text) => Record("box", position, text, false);
         public static void Box(Rect position, string text, GUIStyle style) => Record("box", position, text, false);

@@ -64,8 +64,6 @@ namespace UnityEngine.InputSystem
         private readonly Key _key;
         internal KeyControl(Key key) { _key = key; }
         public bool wasPressedThisFrame => Keyboard.Pressed.Contains(_key);
-        // A press lasts one frame here, so the key is held exactly that frame.
-        public bool isPressed => Keyboard.Pressed.Contains(_key);
     }
 
     public class Keyboard
@@ -89,11 +87,5 @@ namespace UnityEngine.InputSystem
         }
 
         internal static void EndFrame() => Pressed.Clear();
-
-        internal static void Clear()
-        {
-            _next.Clear();
-            Pressed.Clear();
-        }
     }
 }

@@ -179,7 +179,6 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        private Color[] _pixels;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
 
@@ -188,17 +187,13 @@ namespace UnityEngine
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture size must be positive");
             this.width = width;
             this.height = height;
-            _pixels = new Color[width * height];
         }
 
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length != width * height)
                 throw new ArgumentException($"SetPixels needs {width * height} colours");
-            _pixels = (Color[])colors.Clone();
         }
-
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
 
         // Nothing to upload: there is no GPU here.
         public void Apply(bool updateMipmaps = true) { }
@@ -239,7 +234,5 @@ namespace UnityEngine.SceneManagement
                 if (!go.dontDestroyOnLoad) Object.Destroy(go);
             _active = name ?? "";
         }
-
-        internal static void Reset() => _active = "";
     }
 }
