@@ -203,11 +203,8 @@ namespace UnityEngine
         {
             get
             {
-                if (_white == null)
-                {
-                    _white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "white" };
-                    _white.SetPixels(Array.ConvertAll(new Color[16], _ => Color.white));
-                }
+                // No pixels are kept here, so white is only its name.
+                if (_white == null) _white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "white" };
                 return _white;
             }
         }
