@@ -801,8 +801,11 @@ namespace SCTSpeedrun
     [HarmonyPatch(typeof(TemporaryUpgradeManager), nameof(TemporaryUpgradeManager.ApplyChoice))]
     internal static class PerkChoicePatch
     {
-        private static void Postfix(TemporaryUpgradeChoice choice)
-            => Tracker.OnPerk(GetPerkName(choice.upgradeType), choice.rarity);
+        // A prefix that skipped the original (No Perks) applied no perk, so none is recorded.
+        private static void Postfix(TemporaryUpgradeChoice choice, bool __runOriginal)
+        {
+            if (__runOriginal) Tracker.OnPerk(GetPerkName(choice.upgradeType), choice.rarity);
+        }
 
         private static string GetPerkName(UpgradeType type)
         {

@@ -31,6 +31,7 @@ public class MapTests
         World.Fresh();
         World.Run("play", "click JOUER", "mine 50 97", "move 50 97", "wait 1", "mine 50 96", "wait 1", "endrun", "results", "next", "wait 1", "quit");
         RunRecord run = Tracker.Active.runs[0];
+        Tracker.Active.runs[1].map = "";
         Assert.InRange(GhostCodec.Decode(run.ghost).Count, (int)(run.duration * 10) - 1, (int)(run.duration * 10) + 1);
         Assert.Equal(new[] { (50, 97), (50, 96) }, DigCodec.Decode(run.digs).Select(d => (d.X, d.Y)));
         Assert.Contains(GhostCodec.Decode(run.ghost), p => p.x == 50 && p.y == 97);
@@ -43,7 +44,9 @@ public class MapTests
         screen = World.Run("click Début", "clickat 1103 443", "click Lecture", "wait 0.5", "screen");
         Assert.Matches(@"0:00\.[4-7] / ", screen);
         Assert.Contains("Pause", screen);
-        Assert.Contains("Run #2  (2/2)", World.Run("click >", "screen"));
+        screen = World.Run("click >", "screen");
+        Assert.Contains("Run #2  (2/2)", screen);
+        Assert.Contains("Carte générée (run sans carte", screen);
         Assert.Contains("Run #1  (1/2)", World.Run("click <", "screen"));
     }
 
@@ -53,7 +56,7 @@ public class MapTests
         World.Fresh();
         World.Run("play", "click Speedrun", "clickat 700 455", "type 4242", "clickat 910 455", "click Lancer l'entraînement");
         Attempt a = Tracker.Active;
-        Assert.True(a.practice);
+        Assert.True(a.practice && a.vanilla);
         Assert.Equal(4242, BlockManager.Instance._seed);
         Assert.Equal((2, 2), (Game.Instance._persistentSaveData.Tier, Game.Instance._persistentSaveData.RunCount));
         Assert.Contains("Entraînement  palier 2, carte 4242", World.Screen());

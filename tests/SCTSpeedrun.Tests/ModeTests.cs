@@ -89,6 +89,8 @@ public class ModeTests
         World.Fresh();
         Launch(NoPerks);
         Assert.Contains("aucun choix de perk proposé", World.Run("levelup"));
+        TemporaryUpgradeManager.Instance.ApplyChoice(new TemporaryUpgradeChoice { upgradeType = UpgradeType.Speed });
+        Assert.Empty(Tracker.Active.runs[0].perks);
         World.MineBest(10);
         World.Run("deliver", "endrun");
         RunRecord run = Tracker.Active.runs[0];

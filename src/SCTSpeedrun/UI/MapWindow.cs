@@ -184,8 +184,9 @@ internal class MapWindow : MonoBehaviour
         var run = _replay!.runs[index];
         _mapSeed = run.seed;
         // A run without a decodable recorded map falls back to generation from its seed.
-        _codes = MapCodec.Decode(run.map) ?? MapGen.Generate(run.seed);
-        _source = run.map != null ? "Carte réelle enregistrée."
+        var recorded = MapCodec.Decode(run.map);
+        _codes = recorded ?? MapGen.Generate(run.seed);
+        _source = recorded != null ? "Carte réelle enregistrée."
                                    : _codes != null ? "Carte générée (run sans carte enregistrée)."
                                                     : MapGen.StatusText;
 

@@ -581,8 +581,9 @@ internal class ModeSelectDialog : MonoBehaviour
         _menu = null;
         _practice = null;
         // The attempt is recorded before the practice save is written and Play is called, so the
-        // tracker already knows it is a practice run when the game loads. _vanilla is whatever the
-        // toolbar last held.
+        // tracker already knows it is a practice run when the game loads. Practice belongs to the
+        // Speedrun tab, which plays without mods like its own button.
+        _vanilla = true;
         Tracker.StartAttempt(target.Mode, "", target.Mutators, null, _vanilla, target);
         Practice.WriteSave(target);
         PlayBypassingDialog(menu);
