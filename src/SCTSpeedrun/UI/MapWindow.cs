@@ -195,9 +195,9 @@ internal class MapWindow : MonoBehaviour
         // time, so they must be in time order.
         _digs = DigCodec.Decode(run.digs).OrderBy(d => d.Time).ToList();
 
-        // Ghost samples are 0.1 s apart, the same interval DrawCat uses. For example, 300 samples
-        // last 30 s, and the last dig can extend the duration further.
-        var pathDuration = _path.Count * 0.1f;
+        // Ghost samples are GhostCodec.Interval (0.1 s) apart. For example, 300 samples last 30 s,
+        // and the last dig can extend the duration further.
+        var pathDuration = _path.Count * GhostCodec.Interval;
         _duration = Mathf.Max(pathDuration, _digs.Count > 0 ? _digs[^1].Time : 0);
         _time = 0;
         // -1 forces Redraw to repaint the whole map before applying digs.
@@ -217,9 +217,9 @@ internal class MapWindow : MonoBehaviour
         if (MapCodes.IsOre(code)) return OreColors.TryGetValue(MapCodes.Resource(code), out var ore) ? Palette.Ore(MapCodes.Resource(code), ore) : Color.magenta;
         return code switch
         {
-            0 => EmptyColor,
-            1 => LockedColor,
-            3 => CaveColor,
+            MapCodes.Empty => EmptyColor,
+            MapCodes.Locked => LockedColor,
+            MapCodes.Cave => CaveColor,
             _ => LayerColors[Mathf.Clamp(MapGen.LayerAt(x, y), 0, LayerColors.Length - 1)]
         };
     }
@@ -385,8 +385,7 @@ internal class MapWindow : MonoBehaviour
     private void DrawCat(Rect rect)
     {
         if (_path == null || _path.Count == 0) return;
-        const float PathInterval = 0.1f;
-        var position = _time / PathInterval;
+        var position = _time / GhostCodec.Interval;
         // Past the last sample, idx and next are both the last index, so the marker stays on the
         // final position.
         var idx = Mathf.Clamp(Mathf.FloorToInt(position), 0, _path.Count - 1);
