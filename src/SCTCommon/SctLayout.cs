@@ -241,11 +241,10 @@ internal class SctLayout
     public int Toolbar(int selected, string[] labels, float width = -1f, float height = 0f)
     {
         if (height <= 0) height = SctGui.Row;
-        float spacing = 4f;
         float total = width < 0 ? Width : width;
-        // The Pad added by Next matches spacing. Example: 300 wide with 3 labels gives (300 - 8) /
-        // 3 ≈ 97.3 each.
-        float itemWidth = (total - spacing * (labels.Length - 1)) / labels.Length;
+        // Next adds Pad after each button. Example: 300 wide with 3 labels gives (300 - 8) / 3 ≈
+        // 97.3 each.
+        float itemWidth = (total - Pad * (labels.Length - 1)) / labels.Length;
         bool wasHorizontal = _f.Horizontal;
         // Opens a temporary row when none is open, so the buttons sit side by side.
         if (!wasHorizontal) BeginHorizontal();
@@ -298,8 +297,8 @@ internal class SctLayout
             if (current.type == EventType.MouseDrag || current.type == EventType.MouseDown || current.type == EventType.Used)
             {
                 // Max(1) avoids a division by zero on a zero-width track.
-                float ratio2 = Mathf.Clamp01((current.mousePosition.x - track.x) / Math.Max(1f, track.width));
-                value = min + ratio2 * (max - min);
+                float pointerRatio = Mathf.Clamp01((current.mousePosition.x - track.x) / Math.Max(1f, track.width));
+                value = min + pointerRatio * (max - min);
             }
         }
         return value;
