@@ -100,7 +100,7 @@ internal class ModeSelectDialog : MonoBehaviour
         AppDomain.CurrentDomain.GetData("sct.tutorial.start") as Action<MainMenuController>;
     private static bool TutorialAvailable => TutorialStart != null;
     private static bool TutorialDone =>
-        AppDomain.CurrentDomain.GetData("sct.tutorial.done") as Func<bool> is Func<bool> done && done();
+        AppDomain.CurrentDomain.GetData("sct.tutorial.done") is Func<bool> done && done();
 
     /// <summary>Hardcore, posé par SCT Hardcore avant de lancer.</summary>
     private static Action<bool> HardcoreSetNext =>
@@ -259,7 +259,7 @@ internal class ModeSelectDialog : MonoBehaviour
         {
             ui.BeginBox();
             ui.Label($"<color=#{Palette.WarningHex("ffcc66")}><b>{Lang.Pick("Une partie est en cours : elle sera effacée.", "A game is in progress: it will be deleted.")}</b></color>" +
-                ((Il2CppUtil.Plugins()).Any(p => p.Metadata.GUID == "sct.saveslots")
+                (Il2CppUtil.Plugins().Any(p => p.Metadata.GUID == "sct.saveslots")
                     ? $"  <color=#AEB8C8>{Lang.Pick("Pour la garder, choisis d'abord un emplacement vide.", "To keep it, pick an empty slot first.")}</color>"
                     : ""));
             ui.BeginHorizontal();
