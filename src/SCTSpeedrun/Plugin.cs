@@ -19,9 +19,6 @@ using UnityEngine;
 
 namespace SCTSpeedrun
 {
-    // ============================================================
-    // MapCodec
-    // ============================================================
     internal static class MapCodec
     {
         public static string Encode(byte[] codes)
@@ -51,9 +48,6 @@ namespace SCTSpeedrun
         }
     }
 
-    // ============================================================
-    // MapCapturePatch
-    // ============================================================
     [HarmonyPatch(typeof(BlockManager), nameof(BlockManager.InitGame))]
     internal static class MapCapturePatch
     {
@@ -165,25 +159,25 @@ namespace SCTSpeedrun
             SCTCommon.Safe.Run("Mutateurs début de run", () => Apply(__instance, __state));
         }
 
-        private static void Apply(Game __instance, bool __state)
+        private static void Apply(Game game, bool resumed)
         {
             // Skipped for resumed runs, where the timer was already scaled when the run first
             // started and would shrink again. Also skipped for ended runs and for RunCount 0.
-            if (__state || __instance._runEnded || __instance._persistentSaveData.RunCount == 0)
+            if (resumed || game._runEnded || game._persistentSaveData.RunCount == 0)
                 return;
             if (Tracker.HasMutator(Mutator.ReverseClock))
             {
-                __instance._runTimer = ReverseClock.StartSeconds(__instance);
-                ReverseClock.NewRun(__instance);
-                __instance.AddRunTime(0f);
+                game._runTimer = ReverseClock.StartSeconds(game);
+                ReverseClock.NewRun(game);
+                game.AddRunTime(0f);
                 return;
             }
             float factor = Mutators.RunTimeFactor();
             if (factor >= 1f) return;
             // Example: a 300 s timer with Rich Ores and Against the Clock uses factor 0.42, which
             // gives 126 s. A 20 s timer would give 8.4 s, which is raised to the 10 s floor.
-            __instance._runTimer = Mathf.Max(10f, Mathf.Round(__instance._runTimer * factor));
-            __instance.AddRunTime(0f);
+            game._runTimer = Mathf.Max(10f, Mathf.Round(game._runTimer * factor));
+            game.AddRunTime(0f);
         }
     }
 
@@ -554,17 +548,17 @@ namespace SCTSpeedrun
         private static void Postfix(ComputerManager __instance)
             => SCTCommon.Safe.Run("Sans perks conversion", () => Payout(__instance));
 
-        private static void Payout(ComputerManager __instance)
+        private static void Payout(ComputerManager computer)
         {
             int bonus = Tracker.Data.pendingLevelBonus;
             // The pending bonus is zeroed after paying out, so a later ProcessRunResults does not
             // pay it twice.
             if (bonus <= 0) return;
-            var data = __instance._persistentSaveData;
+            var data = computer._persistentSaveData;
             data.DataPoints += bonus;
             data.TotalDataPoints += bonus;
-            __instance._persistentSaveData = data;
-            __instance.Save();
+            computer._persistentSaveData = data;
+            computer.Save();
             // The bonus is attached to the latest ended run, if the active record has one.
             var last = Tracker.Active?.runs.LastOrDefault(r => r.ended);
             if (last != null) last.bonusPoints = bonus;
@@ -583,14 +577,14 @@ namespace SCTSpeedrun
         private static void Postfix(Il2CppSystem.Collections.Generic.List<UpgradeManager.Upgrade> __result)
             => SCTCommon.Safe.Run("Sans perks prix affichés", () => Apply(__result));
 
-        private static void Apply(Il2CppSystem.Collections.Generic.List<UpgradeManager.Upgrade> __result)
+        private static void Apply(Il2CppSystem.Collections.Generic.List<UpgradeManager.Upgrade> upgrades)
         {
-            if (!NoPerksMode.Active || __result == null) return;
-            for (int i = 0; i < __result.Count; i++)
+            if (!NoPerksMode.Active || upgrades == null) return;
+            for (int i = 0; i < upgrades.Count; i++)
             {
-                var u = __result[i];
+                var u = upgrades[i];
                 u.cost = NoPerksMode.Discount(u.cost);
-                __result[i] = u;
+                upgrades[i] = u;
             }
         }
     }
@@ -615,11 +609,10 @@ namespace SCTSpeedrun
 
         private static int[] Discount(UpgradeType upgradeType)
         {
-            int[] original = null;
             if (!NoPerksMode.Active) return null;
             var costs = Costs(upgradeType);
             if (costs == null) return null;
-            original = new int[costs.Length];
+            var original = new int[costs.Length];
             for (int i = 0; i < costs.Length; i++)
             {
                 original[i] = costs[i];
@@ -723,9 +716,9 @@ namespace SCTSpeedrun
     {
         private static void Prefix(Game __instance, out bool __state)
         {
-            bool start = false;
-            SCTCommon.Safe.Run("Speedrun fin de run (avant)", () => start = !__instance._runEnded);
-            __state = start; // EndRun bails out early if already ended; then it's not a real end
+            bool running = false;
+            SCTCommon.Safe.Run("Speedrun fin de run (avant)", () => running = !__instance._runEnded);
+            __state = running; // EndRun bails out early if already ended; then it's not a real end
         }
 
         private static void Postfix(bool __state)
@@ -771,10 +764,10 @@ namespace SCTSpeedrun
             SCTCommon.Safe.Run("Speedrun conversion (avant)", () =>
             {
                 var save = __instance._persistentSaveData;
-                var off = save.MainContainerOutputStorage;
-                if (off != null)
-                    for (int i = 0; i < off.Count; i++)
-                        state.Delivered.Add((off[i].resourceType, off[i].quantity));
+                var output = save.MainContainerOutputStorage;
+                if (output != null)
+                    for (int i = 0; i < output.Count; i++)
+                        state.Delivered.Add((output[i].resourceType, output[i].quantity));
                 // The state before conversion, compared in Postfix with the state after.
                 state.Tier = SCTCommon.EndlessApi.EffectiveTier(save.Tier);
                 state.Completed = save.HasCompletedDemo;
