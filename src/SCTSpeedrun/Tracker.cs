@@ -430,7 +430,7 @@ internal static class Tracker
 
     public static List<string> LoadedMods() =>
         Il2CppUtil.Plugins().Select(p => p.Metadata.GUID)
-            .Where(guid => guid != "sct.speedrun")
+            .Where(guid => guid != Plugin.Guid)
             .OrderBy(g => g)
             .ToList();
 }

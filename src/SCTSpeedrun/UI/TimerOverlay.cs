@@ -65,8 +65,7 @@ internal class TimerOverlay : MonoBehaviour
             ? ""
             : $"\n<color=#{Palette.WarningHex("ffcc66")}>Config modifiée ({attempt.configChanges.Count})</color>";
 
-        string text = string.Concat(new[]
-        {
+        string text = string.Concat(
             $"<b>{attempt.Category}</b>{daily}  <color=#AEB8C8>graine {attempt.seed}</color>{assisted}\n"
                 + $"<size=22><b>{Format.Time(attempt.Total(method))}</b></size>  <color=#AEB8C8>{other} {Format.Time(attempt.Total(other))}</color>\n",
             SplitLine("Palier 1", attempt.Tier1Time(method), reference.Tier1, attempt.TierScore(1)),
@@ -78,8 +77,7 @@ internal class TimerOverlay : MonoBehaviour
             configLine,
             attempt.finished ? "\n<color=#" + Palette.GoodHex("80ff80") + "><b>Terminé !</b></color>" : "",
             OneTrip.Locked ? "\n<color=#" + Palette.WarningHex("ffcc66") + ">Conteneur verrouillé (un seul aller-retour)</color>" : "",
-            ReverseLine()
-        });
+            ReverseLine());
         // Height grows with the line count, so optional warning lines enlarge the box.
         DrawBox(320f, Height(text), text);
     }
